@@ -20,6 +20,9 @@ public enum XButtons : ushort
     A = 0x1000, B = 0x2000, X = 0x4000, Y = 0x8000,
 }
 
+/// <summary>One reading of a pad: buttons, sticks (up and right are positive), triggers 0..255.</summary>
+public readonly record struct PadState(XButtons Buttons, short LX, short LY, short RX, short RY, byte LT, byte RT);
+
 public static partial class XInput
 {
     [StructLayout(LayoutKind.Sequential)]
