@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace AcbLauncher.Core;
 
@@ -21,7 +20,7 @@ public sealed class LauncherSettings
     public Dictionary<string, string> GameDirs { get; set; } = [];
 
     // Where Load read the settings from, and so where Save writes them.
-    [JsonIgnore] private string _path = DefaultPath;
+    private string _path = DefaultPath;
 
     public string DirFor(GameProfile game) => GameDirs.GetValueOrDefault(game.Key, "");
 
