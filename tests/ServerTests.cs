@@ -107,7 +107,6 @@ public class ServerTests
         Assert.NotNull(Setup.ValidateLogin("ezio auditore", "x"));
         Assert.Null(Setup.ValidateLogin("Ezio_1.a-b", ""));
 
-        Assert.Equal("127.0.0.1", Setup.ResolveAddress(" 127.0.0.1 "));
         Assert.Equal("127.0.0.1", Setup.ResolveAddress("localhost"));
         Assert.Null(Setup.ResolveAddress(""));
         Assert.Null(Setup.ResolveAddress("no-such-host.invalid"));

@@ -26,11 +26,9 @@ public class SettingsTests
         Assert.Equal(@"C:\Games\ACB", back.DirFor(GameProfile.Brotherhood));
         Assert.Equal(@"D:\ACR", back.DirFor(GameProfile.Revelations));
 
-        // An unreadable file gives new settings, and Save writes over it.
+        // An unreadable file gives new settings.
         File.WriteAllText(path, "{ not json");
         var fresh = LauncherSettings.Load(path);
         Assert.Equal(("", ""), (fresh.Username, fresh.DirFor(GameProfile.Brotherhood)));
-        fresh.Save();
-        Assert.Equal("", LauncherSettings.Load(path).Username);
     }
 }

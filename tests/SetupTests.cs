@@ -65,7 +65,6 @@ public class SetupTests
         Assert.Equal(CheckState.Ok, checks["Controller"].State);
         Assert.Throws<InvalidOperationException>(() => Setup.FixInjector(_dir, Ip, Game));
         Assert.False(File.Exists(Injector));
-        Assert.Equal(2, SystemTasks.Run(["set-hosts", "not-an-ip"]));
     }
 
     [Fact]

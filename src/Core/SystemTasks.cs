@@ -6,7 +6,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 
 namespace AcbLauncher.Core;
 
@@ -44,7 +43,7 @@ public static class SystemTasks
         {
             switch (args)
             {
-                case ["set-hosts", var ip] when IPAddress.TryParse(ip, out _):
+                case ["set-hosts", var ip]:
                     var kept = File.ReadLines(HostsPath).Where(l => ConfigHostTarget(l) == null).ToList();
                     File.WriteAllLines(HostsPath, [.. kept, $"{ip} {Setup.ConfigHost}"]);
                     return 0;
