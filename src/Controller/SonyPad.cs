@@ -114,12 +114,12 @@ public static class SonyPad
         var names = new List<string>();
         // Names are added in this fixed order whatever order the bits are in, so A with DPadUp
         // always reads "A Up", and no buttons give an empty string.
-        void dd(XButtons f, string n) { if ((b & f) != 0) names.Add(n); }
-        dd(XButtons.A, "A"); dd(XButtons.B, "B"); dd(XButtons.X, "X"); dd(XButtons.Y, "Y");
-        dd(XButtons.LeftShoulder, "LB"); dd(XButtons.RightShoulder, "RB");
-        dd(XButtons.Back, "Back"); dd(XButtons.Start, "Start"); dd(XButtons.Guide, "Guide");
-        dd(XButtons.LeftThumb, "LS"); dd(XButtons.RightThumb, "RS");
-        dd(XButtons.DPadUp, "Up"); dd(XButtons.DPadDown, "Down"); dd(XButtons.DPadLeft, "Left"); dd(XButtons.DPadRight, "Right");
+        void Add(XButtons f, string n) { if ((b & f) != 0) names.Add(n); }
+        Add(XButtons.A, "A"); Add(XButtons.B, "B"); Add(XButtons.X, "X"); Add(XButtons.Y, "Y");
+        Add(XButtons.LeftShoulder, "LB"); Add(XButtons.RightShoulder, "RB");
+        Add(XButtons.Back, "Back"); Add(XButtons.Start, "Start"); Add(XButtons.Guide, "Guide");
+        Add(XButtons.LeftThumb, "LS"); Add(XButtons.RightThumb, "RS");
+        Add(XButtons.DPadUp, "Up"); Add(XButtons.DPadDown, "Down"); Add(XButtons.DPadLeft, "Left"); Add(XButtons.DPadRight, "Right");
         return string.Join(" ", names);
     }
 }
