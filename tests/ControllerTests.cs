@@ -82,7 +82,7 @@ public class ControllerTests
             SonyPad.Parse(SonyModel.DualShock4, Report(64, (0, 0x01), (5, 0xF8)))!.Value.Buttons);
 
         Assert.Equal((32767, -32768, 32767, -32768, 0),
-            ((int)SonyPad.Axis(255), (int)SonyPad.Axis(0), (int)SonyPad.Axis(0, true), (int)SonyPad.Axis(255, true), (int)SonyPad.Axis(128)));
+            (SonyPad.Axis(255), SonyPad.Axis(0), SonyPad.Axis(0, true), SonyPad.Axis(255, true), SonyPad.Axis(128)));
 
         Assert.Equal("A Up", SonyPad.Describe(XButtons.DPadUp | XButtons.A));
         Assert.Equal("", SonyPad.Describe(XButtons.None));
